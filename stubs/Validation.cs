@@ -1,0 +1,12 @@
+// Stand-in for ABP's validation helper.
+using System.ComponentModel.DataAnnotations;
+
+namespace Volo.Abp.Validation;
+
+public static class ValidationHelper
+{
+    public static bool IsValidEmailAddress(string email)
+    {
+        return new EmailAddressAttribute().IsValid(email);
+    }
+}
