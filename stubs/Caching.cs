@@ -33,7 +33,7 @@ public class DistributedCache<TCacheItem> : IDistributedCache<TCacheItem>
 
     public Task SetAsync(string key, TCacheItem value)
     {
-        return _cache.SetAsync(key, JsonSerializer.SerializeToUtf8Bytes(value), new DistributedCacheEntryOptions());
+        return _cache.SetAsync(key, JsonSerializer.SerializeToUtf8Bytes(value));
     }
 
     public Task RemoveAsync(string key)
