@@ -145,8 +145,8 @@ public class VerifyCodeGrantValidator : IExtensionGrantValidator
             SecurityTokenCacheItem.CalculateCacheKey(account, purpose);
 
         var securityTokenCacheItem = await SecurityTokenCache.GetAsync(securityTokenCacheKey).ConfigureAwait(false);
-        // A missing cache entry means no code was issued or it has expired; no access failure is
-        // counted in that case.
+        // A missing cache entry means no code was issued, or it was spent or has expired; no access
+        // failure is counted in that case.
         if (securityTokenCacheItem == null)
         {
             await SaveSecurityLogAsync(context, user, VerifyCodeValidatorConsts.SecurityTokenFailed).ConfigureAwait(false);
@@ -172,10 +172,11 @@ public class VerifyCodeGrantValidator : IExtensionGrantValidator
 
         if (verified == false)
         {
-            // Unknown accounts have no lockout counter, so repeated wrong codes against them are
-            // only reported through events.
+            // Unknown accounts have no lockout counter, so a wrong code against them spends the
+            // cached code and a new one must be issued.
             if (user is null)
             {
+                await SecurityTokenCache.RemoveAsync(securityTokenCacheKey).ConfigureAwait(false);
                 context.Result = new GrantValidationResult(TokenRequestErrors.InvalidGrant, IdentityServerLocalizer["InvalidGrant:PhoneVerifyInvalid"]);
                 await EventService.RaiseAsync(new UserLoginFailureEvent(account, "invalid phone verify code", interactive: false)).ConfigureAwait(false);
                 return;
@@ -251,6 +252,8 @@ public class VerifyCodeGrantValidator : IExtensionGrantValidator
         // the missing-entry branch.
         await SecurityTokenCache.RemoveAsync(securityTokenCacheKey).ConfigureAwait(false);
         await EventService.RaiseAsync(new UserLoginSuccessEvent(account, "verify_code login", null)).ConfigureAwait(false);
+        // A successful sign-in clears earlier wrong codes, so they don't add up towards lock-out.
+        (await UserManager.ResetAccessFailedCountAsync(user).ConfigureAwait(false)).CheckErrors();
         (await UserManager.UpdateSecurityStampAsync(user).ConfigureAwait(false)).CheckErrors();
 
         await SetSuccessResultAsync(context, user).ConfigureAwait(false);

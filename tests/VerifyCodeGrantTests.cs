@@ -95,6 +95,12 @@ public class VerifyCodeGrantTests : IClassFixture<WebApplicationFactory<Program>
         }
         Assert.Equal("UserLockedOut", ErrorOf(await RequestTokenAsync(_factory, email, code, Purpose)));
 
+        // An unknown account has no lock-out, so one wrong code spends its code.
+        var account = NewName();
+        code = await SendCodeAsync(_factory, account, Purpose);
+        Assert.Equal("InvalidGrant:PhoneVerifyInvalid", ErrorOf(await RequestTokenAsync(_factory, account, "wrong", Purpose)));
+        Assert.Equal("InvalidSmsVerifyCode", ErrorOf(await RequestTokenAsync(_factory, account, code, Purpose)));
+
         using var scope = _factory.Services.CreateScope();
         var validator = scope.ServiceProvider.GetServices<IExtensionGrantValidator>().OfType<VerifyCodeGrantValidator>().Single();
         var context = new ExtensionGrantValidationContext
