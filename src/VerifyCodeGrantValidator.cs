@@ -222,8 +222,7 @@ public class VerifyCodeGrantValidator : IExtensionGrantValidator
                     break;
             }
 
-            var nickname = account;
-            user = new IdentityUser(Generator.Create(), nickname, email)
+            user = new IdentityUser(Generator.Create(), account, email)
             {
                 Name = account
             };
